@@ -128,14 +128,15 @@ namespace System.DirectoryServices
         public object Invoke(string methodName, params object[] args)
         {
             XElement key = this.Key;
+            XElement child = methodName == "Delete" ? DirectoryEntry.Child(key, (string)args[1]) : null;
             if (methodName == "AppCreate")
             {
                 string keyPath = string.Join("/", key.AncestorsAndSelf("key").Reverse().Skip(1).Select(k => (string)k.Attribute("name")).ToArray());
                 this.Properties["AppRoot"].Value = "/LM/" + keyPath;
             }
-            else if (methodName == "Delete" && DirectoryEntry.Child(key, (string)args[1]) != null)
+            else if (child != null)
             {
-                DirectoryEntry.Child(key, (string)args[1]).Remove();
+                child.Remove();
             }
             else
             {
