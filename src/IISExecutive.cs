@@ -100,8 +100,8 @@ namespace IISExec
             {
                 if (this.m_portSSL != value)
                 {
-                    this.m_portSSL = value;
-                    GetIISRoot("", this.m_portSSL.Trim());
+                    this.m_portSSL = "0";
+                    GetIISRoot("", value.Trim());
                 }
             }
         }
@@ -575,6 +575,7 @@ namespace IISExec
             catch (Exception ex)
             {
                 WriteToLogFile(ex.Message.ToString());
+                error = 997;
             }
 
             return error;
@@ -661,6 +662,7 @@ namespace IISExec
                 }
 
                 string appRoots = (string)directory.Properties["AppRoot"][0];
+                directory.Close();
                 return true;
             }
             catch
@@ -686,6 +688,7 @@ namespace IISExec
                 //iisPath value is "IIS://localhost/W3Svc/1/Root"
                 DirectoryEntry vd = new DirectoryEntry(iisPath);
                 physicalPath = vd.Properties["Path"].Value.ToString();
+                vd.Close();
                 status = null;
             }
             catch (Exception e)
@@ -719,6 +722,10 @@ namespace IISExec
             catch (Exception e)
             {
                 status = e.Message;
+                if (vd != null)
+                {
+                    vd.Close();
+                }
                 return false;
             }
 
@@ -849,6 +856,10 @@ namespace IISExec
                 if (vdir.Properties["Path"].Value != null)
                 {
                     vdir.Properties["Path"][0] = physicalPath;
+                }
+                else
+                {
+                    vdir.Properties["Path"].Insert(0, physicalPath);
                 }
                 
                 vdir.CommitChanges();
@@ -1051,7 +1062,10 @@ namespace IISExec
 
                 if (exist)
                 {
-                    this.DeleteVirtualDirectory(IISDirectoryPath, webSite, out status);
+                    if (!this.DeleteVirtualDirectory(IISDirectoryPath, webSite, out status))
+                    {
+                        throw new ApplicationException(status);
+                    }
                 }
                 WriteToLogFile("Deleted Website. " + webSite);
                 rtn = true;

@@ -53,7 +53,7 @@ namespace System.DirectoryServices
         {
             get
             {
-                return new DirectoryEntries(this.m_path, this.Key);
+                return new DirectoryEntries(this);
             }
         }
 
@@ -68,7 +68,7 @@ namespace System.DirectoryServices
         /// <summary>
         /// The key that Path names; a COMException when the metabase has none.
         /// </summary>
-        private XElement Key
+        internal XElement Key
         {
             get
             {
@@ -155,17 +155,15 @@ namespace System.DirectoryServices
     }
 
     /// <summary>
-    /// The child keys of a metabase key.
+    /// The child keys of a metabase key, read when they are added or enumerated.
     /// </summary>
     public class DirectoryEntries : IEnumerable
     {
-        private string m_path;
-        private XElement m_key;
+        private DirectoryEntry m_entry;
 
-        internal DirectoryEntries(string path, XElement key)
+        internal DirectoryEntries(DirectoryEntry entry)
         {
-            this.m_path = path;
-            this.m_key = key;
+            this.m_entry = entry;
         }
 
         /// <summary>
@@ -173,7 +171,7 @@ namespace System.DirectoryServices
         /// </summary>
         public DirectoryEntry Add(string name, string schemaClassName)
         {
-            XElement key = this.m_key;
+            XElement key = this.m_entry.Key;
             foreach (string keyName in name.Split('/'))
             {
                 XElement child = DirectoryEntry.Child(key, keyName);
@@ -187,12 +185,12 @@ namespace System.DirectoryServices
             }
 
             key.SetAttributeValue("class", schemaClassName);
-            return new DirectoryEntry(this.m_path + "/" + name);
+            return new DirectoryEntry(this.m_entry.Path + "/" + name);
         }
 
         public IEnumerator GetEnumerator()
         {
-            return this.m_key.Elements("key").Select(k => new DirectoryEntry(this.m_path + "/" + (string)k.Attribute("name"))).ToList().GetEnumerator();
+            return this.m_entry.Key.Elements("key").Select(k => new DirectoryEntry(this.m_entry.Path + "/" + (string)k.Attribute("name"))).ToList().GetEnumerator();
         }
     }
 
@@ -218,8 +216,8 @@ namespace System.DirectoryServices
     }
 
     /// <summary>
-    /// The values of one property: the key's own, or where it has none, those of its nearest ancestor that has.
-    /// What is written is stored on the key itself.
+    /// The values of one property: the key's own, or where it has none, those of its nearest ancestor that has;
+    /// Path, the key's folder on disk, is never inherited. What is written is stored on the key itself.
     /// </summary>
     public class PropertyValueCollection
     {
@@ -304,7 +302,7 @@ namespace System.DirectoryServices
         {
             get
             {
-                foreach (XElement key in this.m_key.AncestorsAndSelf("key"))
+                foreach (XElement key in this.m_key.AncestorsAndSelf("key").Take(string.Equals(this.m_propertyName, "Path", StringComparison.OrdinalIgnoreCase) ? 1 : int.MaxValue))
                 {
                     XElement property = this.Find(key);
                     if (property != null)

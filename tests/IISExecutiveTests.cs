@@ -130,6 +130,11 @@ namespace IISExec.Tests
 
             Assert.True(executive.DeleteWebsite("shop", Root));
             Assert.False(Exists(Root + "/shop"));
+
+            //the metabase deletes only a key's own children, so this delete fails
+            executive.CreateWebsite("shop/api", "/srv/api", Root);
+            Assert.Throws<ApplicationException>(() => executive.DeleteWebsite("shop/api", Root));
+            Assert.True(Exists(Root + "/shop/api"));
         }
 
         [Fact]
@@ -219,6 +224,14 @@ namespace IISExec.Tests
             Assert.Equal(string.Empty, executive.IISDirectoryPath);
             Assert.Equal(string.Empty, executive.IISDirectoryRoot);
             Assert.Equal("0", executive.Port);
+            Assert.Equal("0", executive.PortSSL);
+
+            //no site has SSL now
+            DirectoryEntry site = new DirectoryEntry("IIS://localhost/W3SVC/1");
+            site.Properties["SecureBindings"].Value = null;
+            site.CommitChanges();
+            executive.PortSSL = "8443";
+            Assert.Equal(string.Empty, executive.IISDirectoryRoot);
             Assert.Equal("0", executive.PortSSL);
         }
 
