@@ -1241,19 +1241,19 @@ namespace IISExec
                 if (!IIsWebDirectoryObjectExists)
                 {//create it
                     string IIsWebDirectoryObjectName = "";
-                    string IIsWebDirectoryObjectParentPath = IIsWebDirectoryObject.Path;
-                    string IIsWebDirectoryObjectParentPathParent = "";
+                    string IIsWebDirectoryObjectPath = IIsWebDirectoryObject.Path;
+                    string IIsWebDirectoryObjectParentPath = "";
 
-                    IIsWebDirectoryObjectName = IIsWebDirectoryObjectParentPath.Substring(
-                        IIsWebDirectoryObjectParentPath.LastIndexOf("/") + 1);
+                    IIsWebDirectoryObjectName = IIsWebDirectoryObjectPath.Substring(
+                        IIsWebDirectoryObjectPath.LastIndexOf("/") + 1);
 
-                    IIsWebDirectoryObjectParentPathParent = IIsWebDirectoryObjectParentPath.Substring(
+                    IIsWebDirectoryObjectParentPath = IIsWebDirectoryObjectPath.Substring(
                         0,
-                        (IIsWebDirectoryObjectParentPath.Length
+                        (IIsWebDirectoryObjectPath.Length
                         - (IIsWebDirectoryObjectName.Length + 1)));
 
                     DirectoryEntry IIsWebDirectoryObjectParent
-                        = new DirectoryEntry(IIsWebDirectoryObjectParentPathParent);
+                        = new DirectoryEntry(IIsWebDirectoryObjectParentPath);
 
                     RecursiveSetIIsWebDirectory(IIsWebDirectoryObjectParent);
                     DirectoryEntry childDirectoryEntry = IIsWebDirectoryObjectParent.Children.Add(
