@@ -1423,15 +1423,15 @@ namespace IISExec
             {
                 string assemfile = Assembly.GetExecutingAssembly().Location;
                 int pos = assemfile.LastIndexOf("\\");
-                string prxDir = assemfile.Substring(0, pos);
-                string UIApp = prxDir + "\\..\\support";
-                if (Directory.Exists(UIApp))
+                string assemblyDirectory = assemfile.Substring(0, pos);
+                string supportDirectory = assemblyDirectory + "\\..\\support";
+                if (Directory.Exists(supportDirectory))
                 {
-                    this.m_LogFile = UIApp + this.m_LogFile;
+                    this.m_LogFile = supportDirectory + this.m_LogFile;
                 }
                 else
                 {
-                    this.m_LogFile = prxDir + this.m_LogFile;
+                    this.m_LogFile = assemblyDirectory + this.m_LogFile;
                 }
             }
             catch { }
