@@ -750,8 +750,6 @@ namespace IISExec
         /// <returns>False means operation failed</returns>
         private bool CreateVirtualDirectory(string iisLocation, string virtualDirectoryName, string physicalPath, out string status)
         {
-            string VIRTUAL_DIRECTORY = IIsWebVirtualDir; // "IIsWebVirtualDir";
-
             DirectoryEntry parent = null;
             DirectoryEntry vdir = null;
             string appPath = "";
@@ -833,7 +831,7 @@ namespace IISExec
 
                 if (vdir == null)
                 {
-                    vdir = parent.Children.Add(virtualDirectoryName, VIRTUAL_DIRECTORY);
+                    vdir = parent.Children.Add(virtualDirectoryName, IIsWebVirtualDir);
                 }
 
                 string appRoot = string.Format("{0}/{1}", appPath, virtualDirectoryName);
@@ -1083,7 +1081,6 @@ namespace IISExec
         #region VirtualDirectory
         public bool CreateIISVirtualDirectory(string virtualDirName, string virtualDirPath, string IISDirectoryRoot)
         {
-            string className = IIsWebVirtualDir;
             try
             {
                 DirectoryEntry iisRoot = new DirectoryEntry(IISDirectoryRoot);
@@ -1099,7 +1096,7 @@ namespace IISExec
                     }
                 }
 
-                DirectoryEntry vdir = iisRoot.Children.Add(virtualDirName, className);
+                DirectoryEntry vdir = iisRoot.Children.Add(virtualDirName, IIsWebVirtualDir);
 
                 //when creating a virtual directory assign the last portion of the directory name to the friendly name
                 string virtualDirFriendlyName = virtualDirName;
