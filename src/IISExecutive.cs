@@ -192,7 +192,7 @@ namespace IISExec
                     }
                     catch (Exception ex)
                     {
-                        WriteToLogFile(ex.Message.ToString());
+                        WriteToLogFile(ex.Message);
                     }
                 }
 
@@ -225,7 +225,7 @@ namespace IISExec
                     }
                     catch (Exception ex)
                     {
-                        WriteToLogFile(ex.Message.ToString());
+                        WriteToLogFile(ex.Message);
                     }
                 }
             }
@@ -493,7 +493,7 @@ namespace IISExec
             }
             catch (Exception ex)
             {
-                WriteToLogFile(ex.Message.ToString());
+                WriteToLogFile(ex.Message);
             }
 
             return this.m_IISDirectoryPath;
@@ -574,7 +574,7 @@ namespace IISExec
             }
             catch (Exception ex)
             {
-                WriteToLogFile(ex.Message.ToString());
+                WriteToLogFile(ex.Message);
                 error = 997;
             }
 
@@ -969,7 +969,7 @@ namespace IISExec
             }
             catch (Exception ex)
             {
-                WriteToLogFile(ex.Message.ToString());
+                WriteToLogFile(ex.Message);
             }
 
             return rtn;
@@ -1027,7 +1027,7 @@ namespace IISExec
             }
             catch (Exception ex)
             {
-                WriteToLogFile(ex.Message.ToString());
+                WriteToLogFile(ex.Message);
                 rtn = 999;  //("999", "Already Exist", 16)
             }
 
@@ -1070,7 +1070,7 @@ namespace IISExec
             }
             catch (Exception ex)
             {
-                WriteToLogFile(ex.Message.ToString());
+                WriteToLogFile(ex.Message);
                 throw new ApplicationException(ex.Message);
             }
 
@@ -1125,7 +1125,7 @@ namespace IISExec
             {
                 if (e != null)
                 {
-                    WriteToLogFile(e.Message.ToString());
+                    WriteToLogFile(e.Message);
                 }
 
             }
@@ -1152,7 +1152,7 @@ namespace IISExec
             {
                 if (e != null)
                 {
-                    WriteToLogFile(e.Message.ToString());
+                    WriteToLogFile(e.Message);
                 }
 
             }
@@ -1219,7 +1219,7 @@ namespace IISExec
             }
             catch (Exception ex)
             {
-                WriteToLogFile(ex.Message.ToString());
+                WriteToLogFile(ex.Message);
             }
 
             return rtn;
@@ -1260,7 +1260,7 @@ namespace IISExec
             }
             catch (Exception ex)
             {
-                WriteToLogFile(ex.Message.ToString());
+                WriteToLogFile(ex.Message);
             }
         }
 
@@ -1294,7 +1294,7 @@ namespace IISExec
             }
             catch (Exception ex)
             {
-                WriteToLogFile(ex.Message.ToString());
+                WriteToLogFile(ex.Message);
             }
 
             return rtn;
@@ -1389,7 +1389,7 @@ namespace IISExec
             }
             catch (Exception ex)
             {
-                WriteToLogFile(ex.Message.ToString());
+                WriteToLogFile(ex.Message);
             }
 
             return rtn;
